@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using NDesk.Options;
+using Mono.Options;
 using OSFToolkitLib;
 using System.Linq;
 using System.Diagnostics;
@@ -125,7 +125,7 @@ namespace OSFPackagingTool
 				}
 				Console.WriteLine (actionText + " target '" + filename + "'");
 				var actionOptions = new Dictionary<string, object> () { { "PackageGuid", name } };
-				if (action == "unpack")
+				if (action == "unpack" || action == "validate")
 				{
 					actionOptions.Add ("PackageFile", filename);
 				}
