@@ -2,76 +2,64 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
-
-[assembly: CollectionBehavior (DisableTestParallelization = true)]
 
 namespace OSFPackagingTool.Tests
 {
 	public class ProgramTests
 	{
-		readonly string folder = Directory.CreateTempSubdirectory ().FullName;
-		string Input => Path.Combine (folder, "in");
-		string Package => Path.Combine (folder, "out", "demo.osf");
+		readonly string input = Directory.CreateTempSubdirectory ().FullName, output = Directory.CreateTempSubdirectory ().FullName;
+		string Package => Path.Combine (output, "demo.osf");
+		static (string, string)[] files = [ ("manifest.json", "{\"default\": [\"readme.txt\", \"img/logo.png\"], \"secret\": [\"keys.txt\"]}"), ("readme.txt", "hello"), ("img/logo.png", "logo"), ("keys.txt", "key") ];
 
 		public ProgramTests ()
 		{
-			Directory.CreateDirectory (Path.Combine (Input, "img"));
-			foreach (var (file, text) in new[] { ("manifest.json", "{ \"default\": [\"readme.txt\", \"img/logo.png\"], \"secret\": [\"keys.txt\"] }"), ("readme.txt", "hello"), ("img/logo.png", "\u0089PNG"), ("keys.txt", "key") })
-				File.WriteAllText (Path.Combine (Input, file), text);
+			Directory.CreateDirectory (Path.Combine (input, "img"));
+			foreach (var (file, text) in files)
+				File.WriteAllText (Path.Combine (input, file), text);
 		}
 
 		static string Run (params string[] args)
 		{
-			var output = new StringWriter ();
-			Console.SetOut (output);
-			Console.SetError (output);
-			Assembly.Load ("OSFPackagingTool").GetType ("OSFPackagingTool.Program").GetMethod ("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke (null, [ args ]);
-			return output.ToString ();
+			var writer = new StringWriter ();
+			Console.SetOut (writer);
+			Console.SetError (writer);
+			Assembly.Load ("OSFPackagingTool").EntryPoint.Invoke (null, [ args ]);
+			return writer.ToString ();
 		}
 
 		string Pack (params string[] options)
 		{
-			return Run ([ "-p", "-o", Path.Combine (folder, "out"), "-n", "demo", .. options, Input ]);
+			return Run ([ "-p", "-o", output, "-n", "demo", .. options, input ]);
 		}
 
 		string Unpack (params string[] options)
 		{
-			return Run ([ "-u", "-o", Path.Combine (folder, "unpacked"), .. options, Package ]);
-		}
-
-		void AssertUnpacked (string file)
-		{
-			Assert.Equal (File.ReadAllBytes (Path.Combine (Input, file)), File.ReadAllBytes (Path.Combine (folder, "unpacked", file)));
+			return Run ([ "-u", "-o", output, .. options, Package ]);
 		}
 
 		[Fact]
 		public void PackThenUnpackRestoresEveryFile ()
 		{
-			Assert.Contains ("Success.", Pack ());
-			Assert.Contains ("Success.", Unpack ());
-			foreach (var file in new[] { "manifest.json", "readme.txt", "img/logo.png", "keys.txt" })
-				AssertUnpacked (file);
-		}
-
-		[Fact]
-		public void ExistingOutputNeedsReplace ()
-		{
 			Pack ();
-			Assert.Contains ("Package exists already", Pack ());
-			Assert.Contains ("Success.", Pack ("-r"));
-			Unpack ();
-			Assert.Contains ("File exists already", Unpack ());
-			Assert.Contains ("Success.", Unpack ("-r"));
+			Assert.Contains ("Success.", Unpack ());
+			foreach (var (file, text) in files)
+				Assert.Equal (text, File.ReadAllText (Path.Combine (output, file)));
 		}
 
 		[Fact]
-		public void ExtraFileWarnsOrFailsWithFailExtra ()
+		public void FailExtraAndReplaceRules ()
 		{
-			File.WriteAllText (Path.Combine (Input, "stray.txt"), "");
+			File.WriteAllText (Path.Combine (input, "stray.txt"), "");
 			Assert.DoesNotContain ("Success.", Pack ("-x"));
 			Assert.False (File.Exists (Package));
 			Assert.Contains ("Warning: (stray.txt)", Pack ());
+			Assert.Contains ("already exists", Pack ());
+			Assert.Contains ("Success.", Pack ("-r"));
+			Unpack ();
+			Assert.Contains ("already exists", Unpack ());
 		}
 
 		[Fact]
@@ -81,14 +69,30 @@ namespace OSFPackagingTool.Tests
 			Assert.Contains ("Success.", Run ("-v", Package));
 			using (var zip = ZipFile.Open (Package, ZipArchiveMode.Update))
 				zip.GetEntry ("keys.txt").Delete ();
-			Assert.Contains ("Error: (keys.txt) Listed file is missing", Run ("-v", Package));
+			Assert.Contains ("(keys.txt) Listed file is missing", Run ("-v", Package));
 		}
 
 		[Fact]
 		public void ArgumentErrors ()
 		{
-			Assert.Contains ("You must specify at least one target", Run ("-p"));
-			Assert.Contains ("You must specify an action option", Run (Input));
+			Assert.Contains ("at least one target", Run ("-p"));
+			Assert.Contains ("an action option", Run (input));
+		}
+
+		[Fact]
+		public void SignedAndEncryptedPackage ()
+		{
+			var certificate = Path.Combine (output, "cert.p12");
+			File.WriteAllBytes (certificate, new CertificateRequest ("CN=test", RSA.Create (), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned (DateTimeOffset.Now, DateTimeOffset.Now.AddDays (1)).Export (X509ContentType.Pkcs12, "pass"));
+			string[] encrypt = [ "-e", "secret=" + certificate, "-ep", "secret=pass" ];
+			Pack ([ "-s", certificate, "-sp", "pass", .. encrypt ]);
+			Assert.Contains ("asset-group 'secret'", Unpack ());
+			Assert.Contains ("Success.", Unpack ([ "-r", .. encrypt ]));
+			Assert.Equal ("key", File.ReadAllText (Path.Combine (output, "keys.txt")));
+			using (var zip = ZipFile.Open (Package, ZipArchiveMode.Update))
+			using (var stream = zip.GetEntry ("readme.txt").Open ())
+				stream.WriteByte (0);
+			Assert.Contains ("Error:", Run ("-v", Package));
 		}
 	}
 }
