@@ -154,6 +154,8 @@ namespace OSFPackagingTool
 				{
 					Console.WriteLine ("Success.");
 				}
+				else
+					Environment.ExitCode = 1;
 			}
 		}
 	}

@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -94,6 +90,8 @@ namespace OSFToolkitLib
 					cms.Decrypt (new X509Certificate2Collection (Certificate (item.Key) ?? throw new Exception ("No certificate given for encrypted asset-group '" + item.Key + "'")));
 					bytes = cms.ContentInfo.Content;
 				}
+				if (Path.IsPathRooted (item.file) || item.file.Split ('/', '\\').Contains (".."))
+					throw new Exception (item.file + " is outside the output folder");
 				using var stream = Create (Path.Combine ((string)options["OutputFolder"], item.file));
 				stream.Write (bytes);
 			}

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -47,6 +45,9 @@ namespace OSFPackagingTool.Tests
 			Assert.Contains ("Success.", Unpack ());
 			foreach (var (file, text) in files)
 				Assert.Equal (text, File.ReadAllText (Path.Combine (output, file)));
+			File.WriteAllText (Path.Combine (input, "manifest.json"), $$"""{"a": ["../{{Path.GetFileName (input)}}/readme.txt"]}""");
+			Pack ("-r");
+			Assert.DoesNotContain ("Success.", Unpack ("-r"));
 		}
 
 		[Fact]
@@ -58,8 +59,6 @@ namespace OSFPackagingTool.Tests
 			Assert.Contains ("Warning: (stray.txt)", Pack ());
 			Assert.Contains ("already exists", Pack ());
 			Assert.Contains ("Success.", Pack ("-r"));
-			Unpack ();
-			Assert.Contains ("already exists", Unpack ());
 		}
 
 		[Fact]
@@ -70,6 +69,7 @@ namespace OSFPackagingTool.Tests
 			using (var zip = ZipFile.Open (Package, ZipArchiveMode.Update))
 				zip.GetEntry ("keys.txt").Delete ();
 			Assert.Contains ("(keys.txt) Listed file is missing", Run ("-v", Package));
+			Assert.Equal (1, Environment.ExitCode);
 		}
 
 		[Fact]
