@@ -134,17 +134,15 @@ namespace OSFPackagingTool
 					actionOptions.Add ("PackagePath", filename);
 				}
 				var success = packer.DoAction (action, actionOptions);
-				foreach (var item in packer.Errors)
+				foreach (var error in packer.Errors)
 				{
-					var error = item;
 					var message = "(" + error.Source + ") " + error.Message;
 					message = "Error: " + message;
 					Console.Error.WriteLine(message);
 					Debug.WriteLine (message);
 				}
-				foreach (var item in packer.Warnings)
+				foreach (var warning in packer.Warnings)
 				{
-					var warning = item;
 					var message = "(" + warning.Source + ") " + warning.Message;
 					message = "Warning: " + message;
 					Console.WriteLine (message);
